@@ -827,7 +827,7 @@ public class MLAgentsController : Agent
                 {
                     randomSeed = int.Parse(args[i+1]);
                 }
-                catch (ArgumentException)
+                catch (FormatException)
                 {
                     Console.WriteLine("Please provide a valid random seed for Unity interval use!");
                     Application.Quit();
