@@ -17,11 +17,11 @@ public class AgentTests : IDisposable
     readonly string dir = Directory.CreateTempSubdirectory().FullName;
     readonly Rewards rewards = new Rewards();
 
-    // A test-mode recording of the room's apple; motion row i holds i;-i.
+    // A test-mode recording of the room's television; motion row i holds i;-i.
     public AgentTests()
     {
         Application.dataPath = dir + "/Assets";
-        Write("Assets/recordings/test/summaries/r.json", "{\"targetType\":\"Apple\",\"sceneNum\":3,\"targetPos\":{\"x\":0.1,\"y\":0.095,\"z\":0.44},\"instruction\":\"go to the apple\"}");
+        Write("Assets/recordings/test/summaries/r.json", "{\"targetType\":\"Television\",\"sceneNum\":3,\"targetPos\":{\"x\":0.4,\"y\":0.12,\"z\":0.48},\"instruction\":\"go to the television\"}");
         Write("Assets/recordings/test/motions/r.csv", "a;b;\n" + string.Concat(Enumerable.Range(1, 20).Select(i => $"{i};{-i};\n")));
         Directory.CreateDirectory(dir + "/Assets/Data");
         SceneManager.sceneBuilder = Room.Build;
@@ -77,7 +77,7 @@ public class AgentTests : IDisposable
     {
         var agent = Start();
         Assert.Equal(2, Room.scene);
-        Assert.Equal(SimObjType.Apple, agent.targetObjType);
+        Assert.Equal(SimObjType.Television, agent.targetObjType);
         Assert.True(MLAgentsController.Euclidean2D(agent.transform.position, agent.targetObj.transform.position) > agent.maxStoppingDistance);
         Assert.Contains(agent.transform.position, agent.physicsController.getReachablePositions());
         Assert.Null(GameObject.Find("GestureModel"));
@@ -103,7 +103,7 @@ public class AgentTests : IDisposable
         Step(KeyCode.None);
         var obs = agent.GetObservations();
         Assert.Equal(20 + 3 + 4 + 4, obs.Count);
-        Assert.Equal(1, obs[(int)TargetSimObjType.Apple]);
+        Assert.Equal(1, obs[(int)TargetSimObjType.Television]);
         Assert.Equal(1, obs.Take(20).Sum());
         var p = agent.transform.position;
         Assert.Equal(new[] { p.x / 5, p.y / 2.5f, p.z / 5 }, obs.Skip(20).Take(3));
@@ -133,11 +133,11 @@ public class AgentTests : IDisposable
     public void StopSucceedsOnlyInViewOfTheTarget()
     {
         var agent = Start();
-        Place(agent, 1, 3.4f, 180);
+        Place(agent, 4, 3.6f, 180);
         Step(KeyCode.S);
         Assert.Equal(rewards.wrongStopPenalty + rewards.timePenalty, agent.navMetrics.reward, 5);
         Assert.Equal(0, agent.CompletedEpisodes);
-        Place(agent, 1, 3.4f, 0);
+        Place(agent, 4, 3.6f, 0);
         Step(KeyCode.S);
         Assert.Equal(1, agent.CompletedEpisodes);
         var stats = Academy.Instance.StatsRecorder.stats;
@@ -147,7 +147,7 @@ public class AgentTests : IDisposable
         Assert.Equal(1, stats["GesThor/Success_Go"]);
 
         agent = Start(c => c.forceRestartAtStop = true);
-        Place(agent, 1, 3.4f, 180);
+        Place(agent, 4, 3.6f, 180);
         Step(KeyCode.S);
         Assert.Equal(1, agent.CompletedEpisodes);
         Assert.Equal(0, stats["GesThor/Success"]);
@@ -176,7 +176,7 @@ public class AgentTests : IDisposable
         Assert.Equal(0, agent.CompletedEpisodes);
         Step(KeyCode.None);
         Assert.Equal(1, agent.CompletedEpisodes);
-        Assert.Equal("Apple", JsonUtility.FromJson<NavPerformanceMeasurement>(File.ReadAllLines(file).Single()).targetObjType);
+        Assert.Equal("Television", JsonUtility.FromJson<NavPerformanceMeasurement>(File.ReadAllLines(file).Single()).targetObjType);
         SceneManager.FinishPendingLoad();
         Assert.Equal(2, Room.globalInfo.EpisodeCount);
         Step(KeyCode.None);
@@ -188,13 +188,16 @@ public class AgentTests : IDisposable
     public void TargetSelectionPicksTargetTypesAndQuitsOnUndefined()
     {
         var agent = Start();
-        agent.SelectRandomTargetObj(agent.physicsSceneManager);
-        Assert.True(Enum.IsDefined(typeof(TargetSimObjType), agent.targetSimObjPhysics.Type.ToString()));
+        for (var i = 0; i < 20; i++)
+        {
+            agent.SelectRandomTargetObj(agent.physicsSceneManager);
+            Assert.True(Enum.IsDefined(typeof(TargetSimObjType), agent.targetSimObjPhysics.Type.ToString()));
+        }
         agent.manualTargetSelection = true;
-        agent.targetObjType = SimObjType.Television;
+        agent.targetObjType = SimObjType.Apple;
         agent.SelectTargetObj(agent.physicsSceneManager);
-        Assert.Equal(SimObjType.Television, agent.targetSimObjPhysics.Type);
-        Assert.Equal("Television", agent.navMetrics.targetObjType);
+        Assert.Equal(SimObjType.Apple, agent.targetSimObjPhysics.Type);
+        Assert.Equal("Apple", agent.navMetrics.targetObjType);
 
         var quit = false;
         Action onQuit = () => quit = true;
@@ -208,11 +211,11 @@ public class AgentTests : IDisposable
     public void FacingAwayRequiresTheIntervention()
     {
         var agent = Start(c => c.gestureSetup.useIntervention = true);
-        Place(agent, 1, 2, 180);
+        Place(agent, 4, 2, 180);
         Step(KeyCode.None);
         Assert.True(agent.intervention.requireIntervention);
         Assert.Equal(1, agent.navMetrics.stepsInIntervention);
-        Place(agent, 1, 2, 0);
+        Place(agent, 4, 2, 0);
         Step(KeyCode.None);
         Assert.False(agent.intervention.requireIntervention);
     }
@@ -221,7 +224,7 @@ public class AgentTests : IDisposable
     public void DistanceAndNormalisingHelpers()
     {
         Assert.Equal(5, MLAgentsController.Euclidean2D(new Vector3(0, 5, 0), new Vector3(3, 9, 4)));
-        Assert.Equal(7, MLAgentsController.Manhattan2D(new Vector3(0, 5, 0), new Vector3(-3, 9, 4)));
+        Assert.Equal(5, MLAgentsController.Manhattan2D(new Vector3(0, 5, 0), new Vector3(-3, 9, 2)));
         var agent = new MLAgentsController();
         var p = new Vector3(1, 2, 3);
         Assert.Equal(p, agent.NormalizeCoords(p));
