@@ -5,13 +5,10 @@ namespace Unity.Barracuda
 {
     public class NNModel : ScriptableObject { }
 
-    public class Model
-    {
-        public NNModel source;
-    }
+    public class Model { }
 
     public static class ModelLoader
     {
-        public static Model Load(NNModel model) => new Model { source = model };
+        public static Model Load(NNModel model) => new Model();
     }
 }
