@@ -83,26 +83,24 @@ namespace UnityStandardAssets.Characters.FirstPerson
             return Mathf.Abs(p.x - center.x) < size.x / 2 && Mathf.Abs(p.z - center.z) < size.z / 2;
         }
 
-        // Inside the scene bounds and outside every object's box, on the floor plane.
-        bool Free(Vector3 p)
+        // Whether a point lies inside the scene bounds and outside every object's box, on the floor plane.
+        static Func<Vector3, bool> FreeTest()
         {
             var bounds = FindObjectOfType<AgentManager>().SceneBounds;
-            return Inside(bounds.center, bounds.size, p) && !FindObjectOfType<PhysicsSceneManager>().SpawnedObjects.Any(o =>
-            {
-                var box = o.GetComponent<SimObjPhysics>().BoundingBox;
-                return Inside(box.transform.position, box.GetComponent<BoxCollider>().size, p);
-            });
+            var boxes = FindObjectOfType<PhysicsSceneManager>().SpawnedObjects.Select(o => o.GetComponent<SimObjPhysics>().BoundingBox).ToArray();
+            return p => Inside(bounds.center, bounds.size, p) && !boxes.Any(b => Inside(b.transform.position, b.GetComponent<BoxCollider>().size, p));
         }
 
         public Vector3[] getReachablePositions()
         {
             var bounds = FindObjectOfType<AgentManager>().SceneBounds;
             var positions = new List<Vector3>();
+            var free = FreeTest();
             for (var i = 0; i * GridSize <= bounds.size.x; i++)
                 for (var k = 0; k * GridSize <= bounds.size.z; k++)
                 {
                     var p = new Vector3(bounds.min.x + i * GridSize, transform.position.y, bounds.min.z + k * GridSize);
-                    if (Free(p))
+                    if (free(p))
                         positions.Add(p);
                 }
             return positions.ToArray();
@@ -118,7 +116,7 @@ namespace UnityStandardAssets.Characters.FirstPerson
 
         public bool CheckIfAgentCanMove(float moveMagnitude)
         {
-            return Free(transform.position + transform.forward * moveMagnitude);
+            return FreeTest()(transform.position + transform.forward * moveMagnitude);
         }
 
         // Within maxDistance on the floor plane and inside half the camera's field of view of where the agent faces.
@@ -140,6 +138,7 @@ namespace UnityStandardAssets.Characters.FirstPerson
             var distance = new Dictionary<(int, int), float> { [(0, 0)] = 0 };
             var previous = new Dictionary<(int, int), (int, int)>();
             var queue = new PriorityQueue<(int, int), float>();
+            var free = FreeTest();
             queue.Enqueue((0, 0), 0);
             Vector3 At((int, int) n) => initialPosition + new Vector3(n.Item1 * GridSize, 0, n.Item2 * GridSize);
             while (queue.TryDequeue(out var node, out var d))
@@ -159,7 +158,7 @@ namespace UnityStandardAssets.Characters.FirstPerson
                     {
                         var next = (node.Item1 + dx, node.Item2 + dz);
                         var nd = d + GridSize * MathF.Sqrt(dx * dx + dz * dz);
-                        if (Free(At(next)) && (!distance.TryGetValue(next, out var old) || nd < old))
+                        if (free(At(next)) && (!distance.TryGetValue(next, out var old) || nd < old))
                         {
                             distance[next] = nd;
                             previous[next] = node;
