@@ -379,7 +379,7 @@ public class MLAgentsController : Agent
                     navMetrics.pathTravelled += moveMagnitude;
 
                     if(smoothMovement){
-                        var delta = transform.TransformDirection(transform.forward * moveMagnitude);
+                        var delta = transform.position + transform.forward * moveMagnitude;
                         transform.position = Vector3.MoveTowards(transform.position, new Vector3(delta.x, transform.position.y, delta.z), moveMagnitude * speed);
 
                     }
@@ -400,6 +400,9 @@ public class MLAgentsController : Agent
                 // rotate counter-clockwise/left action
                 if (!smoothMovement){
                     transform.Rotate(0f, -turnMagnitude, 0f);
+                }
+                else{
+                    transform.rotation = Quaternion.RotateTowards(transform.rotation, Quaternion.Euler(transform.rotation.eulerAngles.x, transform.rotation.eulerAngles.y - turnMagnitude, transform.rotation.eulerAngles.z), turnMagnitude * speed);
                 }
                 
                 navMetrics.turnActionsInInterventions += interventionNeeded ? 1 : 0;

@@ -127,6 +127,13 @@ public class AgentTests : IDisposable
         Step(KeyCode.D);
         Step(KeyCode.D);
         Assert.Equal(105, agent.transform.rotation.eulerAngles.y, 2);
+        agent.smoothMovement = true;
+        Place(agent, 2.5f, 2.5f, 90);
+        Step(KeyCode.W);
+        Assert.Equal(2.5f + agent.moveMagnitude, agent.transform.position.x, 4);
+        Assert.Equal(2.5f, agent.transform.position.z, 4);
+        Step(KeyCode.A);
+        Assert.Equal(75, agent.transform.rotation.eulerAngles.y, 2);
     }
 
     [Fact]
