@@ -796,7 +796,7 @@ public class MLAgentsController : Agent
                 inferenceMaxEpisodes = int.Parse(args[i+1]);
             }
 
-            // Setup ml-agents unique templateID as well as cwd
+            // Setup ml-agents unique run ID as well as cwd
             if (args[i] == "-logFile" && i < args.Length - 1)
             {
                 var parts =  args[i+1].Split('/');
